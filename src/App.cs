@@ -288,7 +288,8 @@ namespace FTPQuickLink
                 settings.AutoStart = flag;
                 SettingsStore.Save(settings);
                 this.Saved = true;
-                base.Close();
+                // On a modal window this also closes it, and ShowDialog returns true.
+                base.DialogResult = true;
             }
         }
 

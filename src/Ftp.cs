@@ -309,13 +309,15 @@ namespace FTPQuickLink {
 
             FtpReply r = Command("CWD " + target);
             if (r.Code < 200 || r.Code >= 300) {
-                // On a failed CWD the other of UTF-8/GBK is tried once. The switch is kept even
-                // when the retry fails.
+                // On a failed CWD the other of UTF-8/GBK is tried once. When the retry fails too,
+                // the encoding goes back to what it was, so a missing folder does not switch it.
                 Encoding alt = AlternateEncoding();
                 if (alt != null) {
+                    Encoding before = pathEnc;
                     pathEnc = alt;
                     r = Command("CWD " + target);
                     if (r.Code >= 200 && r.Code < 300) { currentDir = target; return; }
+                    pathEnc = before;
                 }
                 // Clearing the cache forces a real CWD next time.
                 currentDir = null;
