@@ -304,7 +304,7 @@ namespace FTPQuickLink {
             // "/a/b/" and "/a/b" share one cache key, and "" or "/" both mean the root.
             string target = string.IsNullOrEmpty(remoteDir) ? "/" : remoteDir.TrimEnd('/');
             if (target.Length == 0) target = "/";
-            if (currentDir != null && string.Equals(currentDir, target, StringComparison.OrdinalIgnoreCase))
+            if (currentDir != null && string.Equals(currentDir, target, StringComparison.Ordinal))
                 return;
 
             FtpReply r = Command("CWD " + target);
@@ -370,7 +370,7 @@ namespace FTPQuickLink {
             data.ReceiveTimeout = DataTimeoutMs;
             data.SendTimeout = DataTimeoutMs;
             data.NoDelay = true;
-            data.Connect(ip, dataPort);
+            try { data.Connect(ip, dataPort); } catch { data.Close(); throw; }
             return data;
         }
 

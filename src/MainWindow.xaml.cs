@@ -662,7 +662,7 @@ namespace FTPQuickLink
                     Directory.CreateDirectory(item.LocalPath);
                     return null;
                 case "collect-dir":
-                    return CollectRemotePlan(op);
+                    return CollectRemotePlan(op, item.Encoding);
                 case "mirror-pull":
                 {
                     MirrorSync ms = new MirrorSync(baseUrl, currentPath, pendingMirrorLocal, item.User, item.Password, item.Encoding, delegate(string state, string color, string msg)
@@ -1666,9 +1666,13 @@ namespace FTPQuickLink
             }
             if (err != null)
             {
-                // Any error empties the remaining queue. The failing job is kept in failedJobs
-                // below when it was an upload or download.
-                transferQueue.Clear();
+                // Any error but a directory job's empties the remaining queue; after a failed
+                // folder the batch goes on below. The failing job is kept in failedJobs below when
+                // it was an upload or download.
+                if (lastAction != "mkdir-dir" && lastAction != "mkdir-local")
+                {
+                    transferQueue.Clear();
+                }
                 string message = err is FtpException ? err.Message : "操作失败：" + err.Message;
                 // Only the first line goes to the status bar; the full message is shown in the
                 // dialog.
@@ -2218,7 +2222,7 @@ namespace FTPQuickLink
                     RefreshList();
                 }
             }
-            else if (e.Key == Key.Back && gridFiles.IsFocused)
+            else if (e.Key == Key.Back && gridFiles.IsKeyboardFocusWithin)
             {
                 e.Handled = true;
                 if (connected && !busy)
@@ -2370,22 +2374,23 @@ namespace FTPQuickLink
         }
 
         /// <summary>
-        /// This runs on the worker thread. Each selected folder is added before its contents, so
-        /// RemoteDirs lists parents before children, the order NextTransfer creates them in.
+        /// This runs on the worker thread, so the encoding is the one StartOperation copied from
+        /// the combo box. Each selected folder is added before its contents, so RemoteDirs lists
+        /// parents before children, the order NextTransfer creates them in.
         /// </summary>
-        private RemotePlan CollectRemotePlan(FtpOperation op)
+        private RemotePlan CollectRemotePlan(FtpOperation op, string encoding)
         {
             RemotePlan plan = new RemotePlan();
             HashSet<string> visited = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (string rel in collectRoots)
             {
                 plan.RemoteDirs.Add(rel);
-                CollectRemoteDir(currentPath + rel + "/", rel + "/", plan, op, visited);
+                CollectRemoteDir(currentPath + rel + "/", rel + "/", plan, op, visited, encoding);
             }
             return plan;
         }
 
-        private void CollectRemoteDir(string remotePath, string relDir, RemotePlan plan, FtpOperation op, HashSet<string> visited)
+        private void CollectRemoteDir(string remotePath, string relDir, RemotePlan plan, FtpOperation op, HashSet<string> visited, string encoding)
         {
             op.ThrowIfCancelled();
             string key = UrlHelper.NormalizePath(remotePath);
@@ -2396,7 +2401,7 @@ namespace FTPQuickLink
                 return;
             }
             visited.Add(key);
-            FtpListResult listing = FtpService.ListDirectory(UrlHelper.Combine(baseUrl, remotePath), currentUser, currentPassword, EncodingCode, op);
+            FtpListResult listing = FtpService.ListDirectory(UrlHelper.Combine(baseUrl, remotePath), currentUser, currentPassword, encoding, op);
             foreach (FtpEntry e in listing.Entries)
             {
                 op.ThrowIfCancelled();
@@ -2410,7 +2415,7 @@ namespace FTPQuickLink
                 {
                     string subRel = relDir + e.Name + "/";
                     plan.RemoteDirs.Add(subRel.TrimEnd('/'));
-                    CollectRemoteDir(remotePath + e.Name + "/", subRel, plan, op, visited);
+                    CollectRemoteDir(remotePath + e.Name + "/", subRel, plan, op, visited, encoding);
                 }
                 else
                 {

@@ -68,12 +68,14 @@ namespace FTPQuickLink {
                     if (string.IsNullOrEmpty(cur)) return;
                     string path = cur.Trim();
                     // A quoted value yields the text between the first pair of quotes. An unquoted
-                    // one is cut at the first space.
+                    // one is cut at the first space where the text before it names an existing
+                    // file.
                     if (path.StartsWith("\"", StringComparison.Ordinal)) {
                         int second = path.IndexOf('\"', 1);
                         path = second > 0 ? path.Substring(1, second - 1) : path.Trim('\"');
                     } else {
                         int sp = path.IndexOf(' ');
+                        while (sp > 0 && !System.IO.File.Exists(path.Substring(0, sp))) sp = path.IndexOf(' ', sp + 1);
                         if (sp > 0) path = path.Substring(0, sp);
                     }
                     string exe = ExePath;
