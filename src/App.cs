@@ -53,12 +53,11 @@ namespace FTPQuickLink
 
         private void UpdateButtons()
         {
-            SavedProfile savedProfile = this.SelectedProfile();
-            bool flag = savedProfile != null;
-            this.btnConnect.IsEnabled = flag;
-            this.btnRename.IsEnabled = flag;
-            this.btnRemark.IsEnabled = flag;
-            this.btnDelete.IsEnabled = flag;
+            bool hasSelection = this.SelectedProfile() != null;
+            this.btnConnect.IsEnabled = hasSelection;
+            this.btnRename.IsEnabled = hasSelection;
+            this.btnRemark.IsEnabled = hasSelection;
+            this.btnDelete.IsEnabled = hasSelection;
         }
 
         private void OnConnect(object sender, RoutedEventArgs e)
@@ -68,8 +67,7 @@ namespace FTPQuickLink
             {
                 return;
             }
-            bool flag = this.ConnectSelected != null;
-            if (flag)
+            if (this.ConnectSelected != null)
             {
                 this.ConnectSelected(savedProfile);
             }
@@ -80,8 +78,7 @@ namespace FTPQuickLink
 
         private void OnAddCurrent(object sender, RoutedEventArgs e)
         {
-            bool flag = this.AddCurrent != null;
-            if (flag)
+            if (this.AddCurrent != null)
             {
                 this.AddCurrent();
             }
@@ -103,8 +100,7 @@ namespace FTPQuickLink
                 return;
             }
             savedProfile.Name = text.Trim();
-            bool flag = this.ProfilesChanged != null;
-            if (flag)
+            if (this.ProfilesChanged != null)
             {
                 this.ProfilesChanged();
             }
@@ -124,8 +120,7 @@ namespace FTPQuickLink
                 return;
             }
             savedProfile.Remark = text.Trim();
-            bool flag = this.ProfilesChanged != null;
-            if (flag)
+            if (this.ProfilesChanged != null)
             {
                 this.ProfilesChanged();
             }
@@ -139,15 +134,12 @@ namespace FTPQuickLink
             {
                 return;
             }
-            // True means the user did not answer Yes; the profile is only removed on Yes.
-            bool flag = MessageBox.Show("确定删除收藏「" + savedProfile.Name + "」吗？" + Environment.NewLine + "已保存的登录密码不会被删除。", "轻连 FTP - 删除收藏", MessageBoxButton.YesNo, MessageBoxImage.Exclamation) != MessageBoxResult.Yes;
-            if (!flag)
+            if (MessageBox.Show("确定删除收藏「" + savedProfile.Name + "」吗？" + Environment.NewLine + "已保存的登录密码不会被删除。", "轻连 FTP - 删除收藏", MessageBoxButton.YesNo, MessageBoxImage.Exclamation) == MessageBoxResult.Yes)
             {
                 // The list is the one passed to the constructor, so removals and edits reach the
                 // caller's list directly. The saved password is not touched here.
                 this.profiles.Remove(savedProfile);
-                bool flag2 = this.ProfilesChanged != null;
-                if (flag2)
+                if (this.ProfilesChanged != null)
                 {
                     this.ProfilesChanged();
                 }
@@ -179,48 +171,37 @@ namespace FTPQuickLink
             textBox.Text = (defaultValue ?? "");
             textBox.Margin = new Thickness(12.0, 0.0, 12.0, 0.0);
             textBox.Style = (Style)base.FindResource("InputBox");
-            Button button = new Button();
-            button.Content = "确定";
-            button.Style = (Style)base.FindResource("PrimaryButton");
-            button.MinWidth = 76.0;
-            button.Margin = new Thickness(0.0, 0.0, 8.0, 0.0);
-            button.IsDefault = true;
-            Button button2 = new Button();
-            button2.Content = "取消";
-            button2.Style = (Style)base.FindResource("SecondaryButton");
-            button2.MinWidth = 76.0;
-            button2.IsCancel = true;
-            StackPanel stackPanel = new StackPanel();
-            stackPanel.Orientation = Orientation.Horizontal;
-            stackPanel.HorizontalAlignment = HorizontalAlignment.Right;
-            stackPanel.Margin = new Thickness(12.0, 14.0, 12.0, 0.0);
-            stackPanel.Children.Add(button);
-            stackPanel.Children.Add(button2);
-            StackPanel stackPanel2 = new StackPanel();
-            stackPanel2.Children.Add(textBlock);
-            stackPanel2.Children.Add(textBox);
-            stackPanel2.Children.Add(stackPanel);
-            window.Content = stackPanel2;
-            button.Click += delegate(object s, RoutedEventArgs e)
+            Button okButton = new Button();
+            okButton.Content = "确定";
+            okButton.Style = (Style)base.FindResource("PrimaryButton");
+            okButton.MinWidth = 76.0;
+            okButton.Margin = new Thickness(0.0, 0.0, 8.0, 0.0);
+            okButton.IsDefault = true;
+            Button cancelButton = new Button();
+            cancelButton.Content = "取消";
+            cancelButton.Style = (Style)base.FindResource("SecondaryButton");
+            cancelButton.MinWidth = 76.0;
+            cancelButton.IsCancel = true;
+            StackPanel buttonPanel = new StackPanel();
+            buttonPanel.Orientation = Orientation.Horizontal;
+            buttonPanel.HorizontalAlignment = HorizontalAlignment.Right;
+            buttonPanel.Margin = new Thickness(12.0, 14.0, 12.0, 0.0);
+            buttonPanel.Children.Add(okButton);
+            buttonPanel.Children.Add(cancelButton);
+            StackPanel rootPanel = new StackPanel();
+            rootPanel.Children.Add(textBlock);
+            rootPanel.Children.Add(textBox);
+            rootPanel.Children.Add(buttonPanel);
+            window.Content = rootPanel;
+            okButton.Click += delegate(object s, RoutedEventArgs e)
             {
                 // Setting DialogResult on a modal window also closes it.
-                window.DialogResult = new bool?(true);
+                window.DialogResult = true;
             };
-            bool? flag = window.ShowDialog();
             // Null means the prompt was dismissed: Cancel, Escape or the title-bar close leave
             // DialogResult false or unset. Accepting with an empty box returns an empty string,
             // not null.
-            bool valueOrDefault = !flag.GetValueOrDefault();
-            string result;
-            if (valueOrDefault)
-            {
-                result = null;
-            }
-            else
-            {
-                result = textBox.Text;
-            }
-            return result;
+            return window.ShowDialog() == true ? textBox.Text : null;
         }
 
         private readonly List<SavedProfile> profiles;
@@ -235,35 +216,24 @@ namespace FTPQuickLink
             this.settings = settings;
             // This checkbox shows the live startup state from the shell rather than
             // settings.AutoStart, so the two can differ when the dialog opens.
-            this.chkAutoStart.IsChecked = new bool?(ShellStartup.IsEnabled());
-            this.chkStartMin.IsChecked = new bool?(settings.StartMinimized);
-            this.chkCloseTray.IsChecked = new bool?(settings.CloseToTray);
-            this.chkAutoMirror.IsChecked = new bool?(settings.AutoMirrorOnStart);
-            this.chkLockCheck.IsChecked = new bool?(settings.CheckLock);
-            this.chkDeleteSync.IsChecked = new bool?(settings.MirrorDeleteSync);
+            this.chkAutoStart.IsChecked = ShellStartup.IsEnabled();
+            this.chkStartMin.IsChecked = settings.StartMinimized;
+            this.chkCloseTray.IsChecked = settings.CloseToTray;
+            this.chkAutoMirror.IsChecked = settings.AutoMirrorOnStart;
+            this.chkLockCheck.IsChecked = settings.CheckLock;
+            this.chkDeleteSync.IsChecked = settings.MirrorDeleteSync;
         }
 
         private void OnOk(object sender, RoutedEventArgs e)
         {
-            bool flag = this.chkAutoStart.IsChecked == true;
-            int num = 0;
-            int num2 = 0;
+            bool autoStart = this.chkAutoStart.IsChecked == true;
             // Make at most two attempts, stopping as soon as the startup state read back from the
             // shell matches the checkbox. The return value of SetEnabled is not trusted on its
             // own.
             for (int i = 0; i < 2; i++)
             {
-                bool flag2 = ShellStartup.SetEnabled(flag);
-                if (flag2)
-                {
-                    num++;
-                }
-                else
-                {
-                    num2++;
-                }
-                bool flag3 = ShellStartup.IsEnabled() == flag;
-                if (flag3)
+                ShellStartup.SetEnabled(autoStart);
+                if (ShellStartup.IsEnabled() == autoStart)
                 {
                     break;
                 }
@@ -271,11 +241,10 @@ namespace FTPQuickLink
             // If the startup state still differs after the attempts, nothing is saved and the
             // window stays open. The checkbox is reset to the real state, so a second OK will not
             // retry the change.
-            bool flag4 = ShellStartup.IsEnabled() != flag;
-            if (flag4)
+            if (ShellStartup.IsEnabled() != autoStart)
             {
                 MessageBox.Show("开机自启设置未生效，可能是安全软件拦截了对启动项的修改。\r\n请允许后重试，或手动把程序快捷方式放进启动文件夹。", "轻连 FTP - 提示", MessageBoxButton.OK, MessageBoxImage.Exclamation);
-                this.chkAutoStart.IsChecked = new bool?(ShellStartup.IsEnabled());
+                this.chkAutoStart.IsChecked = ShellStartup.IsEnabled();
             }
             else
             {
@@ -285,7 +254,7 @@ namespace FTPQuickLink
                 settings.CheckLock = (this.chkLockCheck.IsChecked == true);
                 settings.MirrorDeleteSync = (this.chkDeleteSync.IsChecked == true);
                 // AutoStart is written only once the shell state is known to match it.
-                settings.AutoStart = flag;
+                settings.AutoStart = autoStart;
                 SettingsStore.Save(settings);
                 this.Saved = true;
                 // On a modal window this also closes it, and ShowDialog returns true.
@@ -318,8 +287,7 @@ namespace FTPQuickLink
 
         protected override void OnKeyDown(KeyEventArgs e)
         {
-            bool flag = e.Key == Key.Escape;
-            if (flag)
+            if (e.Key == Key.Escape)
             {
                 base.Close();
             }
