@@ -594,8 +594,7 @@ namespace FTPQuickLink
                     // Task.Run wraps worker exceptions in an AggregateException. The inner one is
                     // unwrapped so the OperationCanceledException and FtpException checks in
                     // OnWorkCompleted see the real type.
-                    Exception e = t.Exception != null ? t.Exception.InnerException ?? t.Exception : new Exception("操作失败");
-                    err = e;
+                    err = t.Exception != null ? t.Exception.InnerException ?? t.Exception : new Exception("操作失败");
                 }
                 else
                 {
@@ -1171,21 +1170,22 @@ namespace FTPQuickLink
             {
                 // EditSync raises conflicts from its own thread. This re-enters on the UI thread
                 // and blocks the caller until the user answers, because the MessageBox needs the
-                // dispatcher. It returns 0 to overwrite the server copy, 1 to keep the user's
-                // changes as a separate copy, and 2 to leave both alone for now.
+                // dispatcher. It returns ActionOverwrite to overwrite the server copy,
+                // ActionSaveCopy to keep the user's changes as a separate copy, and ActionLater to
+                // leave both alone for now.
                 return (int)Dispatcher.Invoke(new Func<ConflictRequest, int>(ResolveEditConflict), req);
             }
             string title;
             string text;
-            // Kind 0 means a lock file on the server, 1 means the server copy changed since it was
-            // fetched, and any other value means the server copy is gone. Detail carries the lock
-            // file name or the description of the change.
-            if (req.Kind == 0)
+            // KindLocked means a lock file on the server, KindChanged means the server copy changed
+            // since it was fetched, and any other value means the server copy is gone. Detail
+            // carries the lock file name or the description of the change.
+            if (req.Kind == ConflictRequest.KindLocked)
             {
                 title = "这张表正被别人开着";
                 text = "「" + req.Name + "」现在正被别人用 Excel 打开（服务器上有锁文件 " + req.Detail + "）。\n\n现在覆盖很可能写到一半失败，对方的修改也会被冲掉。";
             }
-            else if (req.Kind == 1)
+            else if (req.Kind == ConflictRequest.KindChanged)
             {
                 title = "服务器上的文件已被改动";
                 text = "「" + req.Name + "」在服务器上已经变了（" + req.Detail + "）。\n\n直接覆盖会替换别人保存的版本，且无法找回。";
@@ -1198,13 +1198,13 @@ namespace FTPQuickLink
             MessageBoxResult answer = MessageBox.Show(this, text + "\n\n是：仍然覆盖服务器上的文件\n否：把我的改动另存为副本，两边都留着\n取消：先不动，稍后再说", title, MessageBoxButton.YesNoCancel, MessageBoxImage.Warning);
             if (answer == MessageBoxResult.Yes)
             {
-                return 0;
+                return ConflictRequest.ActionOverwrite;
             }
             if (answer == MessageBoxResult.No)
             {
-                return 1;
+                return ConflictRequest.ActionSaveCopy;
             }
-            return 2;
+            return ConflictRequest.ActionLater;
         }
 
         private void DisposeEditSession(string key)
@@ -1845,21 +1845,21 @@ namespace FTPQuickLink
             {
                 // The pending edit fields are copied and cleared before use. That way a later
                 // edit-open starts from a clean state even if BeginEditSession throws.
-                string eu = pendingEditUrl;
-                string el = pendingEditLocal;
-                string en = pendingEditName;
-                FtpEntry ee = pendingEditEntry;
+                string editUrl = pendingEditUrl;
+                string editLocal = pendingEditLocal;
+                string editName = pendingEditName;
+                FtpEntry editEntry = pendingEditEntry;
                 pendingEditUrl = null;
                 pendingEditLocal = null;
                 pendingEditName = null;
                 pendingEditEntry = null;
                 // The session starts only when the cached copy really exists on disk after the
                 // download.
-                if (ee != null && !string.IsNullOrEmpty(el) && File.Exists(el))
+                if (editEntry != null && !string.IsNullOrEmpty(editLocal) && File.Exists(editLocal))
                 {
-                    BeginEditSession(eu, el, ee);
-                    ShellOpen(el);
-                    SetStatus("已打开", "#16A34A", en + " · 保存后自动传回服务器", false);
+                    BeginEditSession(editUrl, editLocal, editEntry);
+                    ShellOpen(editLocal);
+                    SetStatus("已打开", "#16A34A", editName + " · 保存后自动传回服务器", false);
                 }
                 else
                 {
