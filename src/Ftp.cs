@@ -52,8 +52,8 @@ namespace FTPQuickLink {
             ctrl.NoDelay = true;
             ctrl.Connect(host, port);
             ctrlStream = new NetworkStream(ctrl, false);
-            string help = ReadResponse();
-            Expect(help, "220");
+            string greeting = ReadResponse();
+            Expect(greeting, "220");
 
             string u = string.IsNullOrEmpty(user) ? "anonymous" : user;
             string pw = string.IsNullOrEmpty(password) ? "anonymous@" : password;
